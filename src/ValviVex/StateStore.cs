@@ -30,4 +30,12 @@ namespace ValviVex
             catch { }
         }
     }
+
+    internal sealed class LocalState
+    {
+        public string DeviceBinding { get; set; }
+        public string Name { get; set; }
+        public string Email { get; set; }
+        public int BookingNumber { get; set; }
+    }
 }

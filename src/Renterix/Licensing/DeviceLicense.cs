@@ -145,7 +145,7 @@ namespace Renterix.Licensing
                 using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(12) }) using (var stream = new System.IO.MemoryStream())
                 {
                     new DataContractJsonSerializer(typeof(LeaseRequest)).WriteObject(stream, request);
-                    using (var content = new System.Net.Http.ByteArrayContent(stream.ToArray())) { content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json"); using (var response = await http.PostAsync("https://licensing.example/api/license-v3/lease", content).ConfigureAwait(false)) {
+                    using (var content = new System.Net.Http.ByteArrayContent(stream.ToArray())) { content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json"); using (var response = await http.PostAsync(Environment.GetEnvironmentVariable("RENTERIX_LICENSE_URL") ?? "https://licensing.example/api/license-v3/lease", content).ConfigureAwait(false)) {
                         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized || response.StatusCode == System.Net.HttpStatusCode.Forbidden) { AtomicSave(denialPath, DeviceContract.Hash(cached)); return new LicenseResult { Status = "NOT_AUTHORIZED" }; }
                         if (!response.IsSuccessStatusCode) throw new System.Net.Http.HttpRequestException("License service unavailable");
                         string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false); Lease received = SignedLicense.Verify(text, PublicKey);
