@@ -73,7 +73,8 @@ namespace ValviVex
             PortalPlan Plan() => planList.SelectedIndex >= 0 ? plans[planList.SelectedIndex] : null;
             string NeedContact() => string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(email.Text) ? "اكتب الاسم والبريد الإلكتروني." : null;
             void Remember() { state.Name = name.Text.Trim(); state.Email = email.Text.Trim(); StateStore.Save(state); }
-            EventHandler resetTotal = (_, __) => { total = Plan()?.Price ?? 0; totalLabel.Text = total.ToString("0.##", CultureInfo.InvariantCulture); };
+            void SetTotal(decimal value) { total = value; totalLabel.Text = total.ToString("0.##", CultureInfo.InvariantCulture); }
+            EventHandler resetTotal = (_, __) => SetTotal(Plan()?.Price ?? 0);
             planList.SelectedIndexChanged += resetTotal; coupon.TextChanged += resetTotal;
             async Task ShowStatus()
             {
@@ -84,7 +85,7 @@ namespace ValviVex
             Load += async (_, __) => await Run(null, "جارٍ تحميل خطط الاشتراك…", async () =>
             {
                 CatalogResponse catalog = await client.GetCatalogAsync();
-                plans.Clear(); plans.AddRange(catalog.Plans ?? new List<PortalPlan>()); planList.Items.Clear();
+                plans.AddRange(catalog.Plans ?? new List<PortalPlan>());
                 foreach (PortalPlan p in plans) planList.Items.Add(p.Name + " - " + p.Duration + " - " + p.Price.ToString("0.##", CultureInfo.InvariantCulture));
                 await ShowStatus();
             });
@@ -98,8 +99,7 @@ namespace ValviVex
             {
                 PortalPlan plan = Plan();
                 CouponValidationResponse r = await client.ValidateCouponAsync(coupon.Text.Trim(), plan.Duration);
-                total = r.Valid ? Math.Round(plan.Price * (100 - r.DiscountPercent) / 100, 2) : plan.Price;
-                totalLabel.Text = total.ToString("0.##", CultureInfo.InvariantCulture); status.Text = r.Message;
+                SetTotal(r.Valid ? Math.Round(plan.Price * (100 - r.DiscountPercent) / 100, 2) : plan.Price); status.Text = r.Message;
             });
             chooseReceipt.Click += (_, __) =>
             {

@@ -47,8 +47,8 @@ namespace System.Management
                 foreach (string pair in line.Substring(space + 1).Split(';'))
                 {
                     int equals = pair.IndexOf('=');
-                    if (equals > 0 && selected.Contains(pair.Substring(0, equals).Trim(), StringComparer.OrdinalIgnoreCase))
-                        values[pair.Substring(0, equals).Trim()] = pair.Substring(equals + 1);
+                    string key = equals > 0 ? pair.Substring(0, equals).Trim() : "";
+                    if (selected.Contains(key, StringComparer.OrdinalIgnoreCase)) values[key] = pair.Substring(equals + 1);
                 }
                 rows.Add(new ManagementObject(values));
             }
