@@ -88,9 +88,8 @@ namespace ValviVex
         {
             var url = "api/order/check-coupon?code=" + Uri.EscapeDataString(code)
                 + "&duration=" + Uri.EscapeDataString(duration);
-            var response = await _http.GetAsync(url);
-            try { return await ReadResponseAsync<CouponValidationResponse>(response); }
-            finally { if (response != null) response.Dispose(); }
+            using (var response = await _http.GetAsync(url))
+                return await ReadResponseAsync<CouponValidationResponse>(response);
         }
 
         public async Task<BookingResponse> SubmitBookingAsync(string name, string email, string wallet, PortalPlan plan, string couponCode, decimal totalPrice, string receiptPath, string hwid)
@@ -124,8 +123,7 @@ namespace ValviVex
                     if (!string.IsNullOrWhiteSpace(receiptPath))
                     {
                         receiptStream = File.OpenRead(receiptPath);
-                        var receiptContent = new StreamContent(receiptStream);
-                        form.Add(receiptContent, "TransferImg", Path.GetFileName(receiptPath));
+                        form.Add(new StreamContent(receiptStream), "TransferImg", Path.GetFileName(receiptPath));
                     }
 
                     using (var response = await _http.PostAsync("api/courses/book-cart", form))
