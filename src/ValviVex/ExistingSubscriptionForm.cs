@@ -11,17 +11,17 @@ namespace ValviVex
         {
             Text = "لدي اشتراك بالفعل"; Font = new Font("Segoe UI", 12); RightToLeft = RightToLeft.Yes; RightToLeftLayout = true;
             StartPosition = FormStartPosition.CenterParent; ClientSize = new Size(530, 375); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
-            var l = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 7 };
-            l.RowStyles.Add(new RowStyle(SizeType.Absolute, 75)); l.RowStyles.Add(new RowStyle(SizeType.Absolute, 28)); l.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
-            l.RowStyles.Add(new RowStyle(SizeType.Absolute, 28)); l.RowStyles.Add(new RowStyle(SizeType.Absolute, 38)); l.RowStyles.Add(new RowStyle(SizeType.Absolute, 56)); l.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 7 };
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 75)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 28)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 28)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 38)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 56)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             var number = new TextBox { Dock = DockStyle.Fill, RightToLeft = RightToLeft.No, MaxLength = 10 };
             var password = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, MaxLength = 100 };
             var activate = new Button { Text = "تأكيد الحجز وتفعيل البرامج", Dock = DockStyle.Fill, BackColor = Color.FromArgb(15, 118, 110), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             var status = new Label { Dock = DockStyle.Fill, AutoSize = false };
-            l.Controls.Add(new Label { Text = "اكتب رقم الحجز والباسورد اللذين استلمتهما عند الشراء. سيتم تفعيل بيم أو كيو إس أو الاثنين حسب حجزك، دون شراء جديد.", Dock = DockStyle.Fill }, 0, 0);
-            l.Controls.Add(new Label { Text = "رقم الحجز", Dock = DockStyle.Fill }, 0, 1); l.Controls.Add(number, 0, 2);
-            l.Controls.Add(new Label { Text = "الباسورد", Dock = DockStyle.Fill }, 0, 3); l.Controls.Add(password, 0, 4); l.Controls.Add(activate, 0, 5); l.Controls.Add(status, 0, 6);
-            Controls.Add(l); AcceptButton = activate;
+            layout.Controls.Add(new Label { Text = "اكتب رقم الحجز والباسورد اللذين استلمتهما عند الشراء. سيتم تفعيل بيم أو كيو إس أو الاثنين حسب حجزك، دون شراء جديد.", Dock = DockStyle.Fill }, 0, 0);
+            layout.Controls.Add(new Label { Text = "رقم الحجز", Dock = DockStyle.Fill }, 0, 1); layout.Controls.Add(number, 0, 2);
+            layout.Controls.Add(new Label { Text = "الباسورد", Dock = DockStyle.Fill }, 0, 3); layout.Controls.Add(password, 0, 4); layout.Controls.Add(activate, 0, 5); layout.Controls.Add(status, 0, 6);
+            Controls.Add(layout); AcceptButton = activate;
             bool busy = false;
             FormClosing += (_, e) => { if (busy) e.Cancel = true; };
             activate.Click += async (_, __) =>

@@ -26,12 +26,12 @@ namespace ValviVex
             decimal total = 0;
             string receipt = "";
 
-            var l = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(16), ColumnCount = 2 };
-            l.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170)); l.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(16), ColumnCount = 2 };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             void Row(string caption, Control control, float height = 36)
             {
-                l.RowStyles.Add(new RowStyle(SizeType.Absolute, height)); control.Dock = DockStyle.Fill;
-                l.Controls.Add(new Label { Text = caption, Dock = DockStyle.Fill }, 0, l.RowCount); l.Controls.Add(control, 1, l.RowCount); l.RowCount++;
+                layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height)); control.Dock = DockStyle.Fill;
+                layout.Controls.Add(new Label { Text = caption, Dock = DockStyle.Fill }, 0, layout.RowCount); layout.Controls.Add(control, 1, layout.RowCount); layout.RowCount++;
             }
             var product = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, RightToLeft = RightToLeft.No };
             product.Items.AddRange(new object[] { "RENTERIX-BEAM", "RENTERIX-QS" }); product.SelectedIndex = 0;
@@ -55,9 +55,9 @@ namespace ValviVex
             var existing = new Button { Text = "لدي اشتراك بالفعل", AutoSize = true };
             var resources = new Button { Text = "موارد الحجز", AutoSize = true };
             buttons.Controls.AddRange(new Control[] { trial, check, checkCoupon, subscribe, existing, resources });
-            l.RowStyles.Add(new RowStyle(SizeType.Absolute, 90)); l.Controls.Add(buttons, 0, l.RowCount); l.SetColumnSpan(buttons, 2); l.RowCount++;
-            l.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); l.Controls.Add(status, 0, l.RowCount); l.SetColumnSpan(status, 2); l.RowCount++;
-            Controls.Add(l);
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 90)); layout.Controls.Add(buttons, 0, layout.RowCount); layout.SetColumnSpan(buttons, 2); layout.RowCount++;
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.Controls.Add(status, 0, layout.RowCount); layout.SetColumnSpan(status, 2); layout.RowCount++;
+            Controls.Add(layout);
 
             bool busy = false;
             FormClosing += (_, e) => { if (busy) e.Cancel = true; };
